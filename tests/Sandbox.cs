@@ -1,0 +1,82 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+// The programs share processes named "Telmebex Reborn" and the test process's environment, so
+// no two tests run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// A temporary folder for one test: a home, configuration and temp folder of its own, and on
+/// request a copy of build/ as an installation. Disposing it removes everything.
+/// </summary>
+sealed class Sandbox : IDisposable
+{
+    internal static readonly string Build = FindBuild();
+    internal readonly string Folder = Path.Combine(Path.GetTempPath(), "telmebex-test-" + Guid.NewGuid().ToString("N"));
+    internal string Home { get { return Path.Combine(Folder, "home"); } }
+    internal string Config { get { return Path.Combine(Folder, "config"); } }
+    internal string Temp { get { return Path.Combine(Folder, "tmp"); } }
+    internal string Install { get { return Path.Combine(Folder, "install"); } }
+    internal string Legacy { get { return Path.Combine(Config, "StandaloneLoaderFT", "Local Store"); } }
+    internal string Current { get { return Path.Combine(Config, "Telmebex Reborn Online", "Local Store"); } }
+    internal string Client { get { return Path.Combine(Install, "native", "windows-x64", "Telmebex Reborn.exe"); } }
+
+    internal Sandbox()
+    {
+        Directory.CreateDirectory(Home);
+        Directory.CreateDirectory(Temp);
+        Directory.CreateDirectory(Legacy);
+        CopyTree(Build, Install);
+        // In-process code reads ApplicationData from here (Mono takes it from XDG_CONFIG_HOME).
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
+    }
+
+    static string FindBuild()
+    {
+        string folder = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(folder, "build", "GalnoTia.exe"))) folder = Path.GetDirectoryName(folder.TrimEnd('/'));
+        return Path.Combine(folder, "build");
+    }
+
+    internal static void CopyTree(string source, string target)
+    {
+        Directory.CreateDirectory(target);
+        foreach (string file in Directory.GetFiles(source)) File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
+        foreach (string folder in Directory.GetDirectories(source)) CopyTree(folder, Path.Combine(target, Path.GetFileName(folder)));
+    }
+
+    internal void Write(string file, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllText(file, text);
+    }
+
+    /// <summary>Starts a program of the installation under Mono, or a native one, with its input and output redirected.</summary>
+    internal Process Start(string program, string arguments = "")
+    {
+        bool native = program.StartsWith("/");
+        var start = new ProcessStartInfo(native ? program : "mono", native ? arguments : "\"" + Path.Combine(Install, program) + "\" " + arguments);
+        start.UseShellExecute = false;
+        start.RedirectStandardInput = true;
+        start.RedirectStandardOutput = true;
+        start.WorkingDirectory = Home;
+        start.EnvironmentVariables["HOME"] = Home;
+        start.EnvironmentVariables["XDG_CONFIG_HOME"] = Config;
+        start.EnvironmentVariables["TMPDIR"] = Temp;
+        return Process.Start(start);
+    }
+
+    /// <summary>Waits up to a minute for a condition that another process brings about.</summary>
+    internal static bool Eventually(Func<bool> condition)
+    {
+        for (int i = 0; i < 600 && !condition(); i++) System.Threading.Thread.Sleep(100);
+        return condition();
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+}
