@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -9,10 +10,12 @@ using Xunit;
 
 /// <summary>
 /// A temporary folder for one test: a home, configuration and temp folder of its own, and on
-/// request a copy of build/ as an installation. Disposing it removes everything.
+/// a copy of build/ as an installation. Disposing it ends the processes it started and removes
+/// everything.
 /// </summary>
 sealed class Sandbox : IDisposable
 {
+    readonly List<Process> started = new List<Process>();
     internal static readonly string Build = FindBuild();
     internal readonly string Folder = Path.Combine(Path.GetTempPath(), "telmebex-test-" + Guid.NewGuid().ToString("N"));
     internal string Home { get { return Path.Combine(Folder, "home"); } }
@@ -65,7 +68,16 @@ sealed class Sandbox : IDisposable
         start.EnvironmentVariables["HOME"] = Home;
         start.EnvironmentVariables["XDG_CONFIG_HOME"] = Config;
         start.EnvironmentVariables["TMPDIR"] = Temp;
-        return Process.Start(start);
+        Process process = Process.Start(start);
+        started.Add(process);
+        return process;
+    }
+
+    /// <summary>The next line of a process's output, or null when none comes within a minute.</summary>
+    internal static string Line(Process process)
+    {
+        var line = process.StandardOutput.ReadLineAsync();
+        return line.Wait(60000) ? line.Result : null;
     }
 
     /// <summary>Waits up to a minute for a condition that another process brings about.</summary>
@@ -77,6 +89,11 @@ sealed class Sandbox : IDisposable
 
     public void Dispose()
     {
+        foreach (Process process in started)
+        {
+            try { if (!process.HasExited) process.Kill(); } catch (InvalidOperationException) { }
+            process.Dispose();
+        }
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
 }
