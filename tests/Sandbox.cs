@@ -17,7 +17,7 @@ sealed class Sandbox : IDisposable
 {
     readonly List<Process> started = new List<Process>();
     internal static readonly string Build = FindBuild();
-    internal readonly string Folder = Path.Combine(Path.GetTempPath(), "telmebex-test-" + Guid.NewGuid().ToString("N"));
+    internal readonly string Folder = Path.Combine(Path.GetTempPath(), "telmebex-" + Guid.NewGuid().ToString("N").Substring(0, 8));
     internal string Home { get { return Path.Combine(Folder, "home"); } }
     internal string Config { get { return Path.Combine(Folder, "config"); } }
     internal string Temp { get { return Path.Combine(Folder, "tmp"); } }
