@@ -25,6 +25,8 @@ sealed class Sandbox : IDisposable
     internal string Legacy { get { return Path.Combine(Config, "StandaloneLoaderFT", "Local Store"); } }
     internal string Current { get { return Path.Combine(Config, "Telmebex Reborn Online", "Local Store"); } }
     internal string Client { get { return Path.Combine(Install, "native", "windows-x64", "Telmebex Reborn.exe"); } }
+    /// <summary>The update server for the programs: by default a loopback port where nothing listens.</summary>
+    internal string Origin = "http://127.0.0.1:" + FreePort();
 
     internal Sandbox()
     {
@@ -34,6 +36,15 @@ sealed class Sandbox : IDisposable
         CopyTree(Build, Install);
         // In-process code reads ApplicationData from here (Mono takes it from XDG_CONFIG_HOME).
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
+    }
+
+    internal static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     static string FindBuild()
@@ -68,6 +79,7 @@ sealed class Sandbox : IDisposable
         start.EnvironmentVariables["HOME"] = Home;
         start.EnvironmentVariables["XDG_CONFIG_HOME"] = Config;
         start.EnvironmentVariables["TMPDIR"] = Temp;
+        start.EnvironmentVariables["TELMEBEX_UPDATE_ORIGIN"] = Origin;
         Process process = Process.Start(start);
         started.Add(process);
         return process;

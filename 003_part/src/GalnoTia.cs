@@ -30,7 +30,7 @@ internal class GalnoTia : Form
 
     // Transport integrity is bound to this public key, not to technical endpoints.
     private const string PublicKey = "<RSAKeyValue><Modulus>rMHft//NofpD7lkBd1nwkO12piIuZXOwPq8+vKEe6jx3PXYabfdktm5USECds8TFZOYd/v/xuSgG3JBa08jsIqP7EmgjIX7RSjriF0ET7j0TkUn8JgALw2Oe2LFqOZIdh7v89Lt4K2dF0oEw6gcUz7R8aBMZwLulkLsax+Lx3gzzSIf7eX5W66/+F0ls3YoGNzu5tdp+/MRf5S8uJIF1kv5RWcaWn11m4nIBK9L1ZeuEmrlKKZqN81gLImYk0vxse+cnEY7d4khu/5Mro7MVo8ooIRmsebEjtqWrjxw1ZA7XHHxy9uuR1xxq793cOrOfLZK34QoO7YKF6XFOiQ2KA3mh7ZXjZWJn2S2jSSF5mOPRCxxB8WwK56aNdv2Rv0MYj3RMXaJ9FnfJe0pvPR/rotr204YhCnKKJumUttEHY0P7mi4Uw+fS/ok9YPcyDuvz3Vr8omw7QI1osDEAshMCOCJ0vCTER4sxHPsprSMYjTq95qWB7WZOzzWqPXVYn4u1</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-    private const string Origin = "https://203.0.113.10";
+    private static readonly string Origin = Environment.GetEnvironmentVariable("TELMEBEX_UPDATE_ORIGIN") ?? "https://203.0.113.10";
     private const int ManifestAttemptMilliseconds = 10000;
     private static bool releaseUsesSystemProxy;
     private readonly string root;
@@ -608,9 +608,9 @@ internal class GalnoTia : Form
                 {
                     throw new Exception("Unexpected archive layout.");
                 }
-                // Strips the 13-character "Telmebex Reborn/" prefix; the root folder entry itself
+                // Strips the 16-character "Telmebex Reborn/" prefix; the root folder entry itself
                 // becomes empty and is skipped.
-                name = name.Substring(13);
+                name = name.Substring(16);
                 if (name.Length == 0)
                 {
                     continue;
