@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using Xunit;
 
@@ -98,23 +100,34 @@ public class LauncherTests
         }
     }
 
+    /// <summary>
+    /// Lays the installation out as after an update to 2.0, with a backup of 1.0, the retired
+    /// files listed as given, and a manifest of the client, release-version.txt and these files.
+    /// </summary>
+    static string Updated(Sandbox sandbox, string legacyFiles, params string[] files)
+    {
+        string root = sandbox.Install, backup = Path.Combine(root, "update-backups", "20250101-120000");
+        sandbox.Write(Path.Combine(root, "release-version.txt"), "2.0\n");
+        sandbox.Write(Path.Combine(root, "icons", "old.png"), "x");
+        sandbox.Write(Path.Combine(backup, "release-version.txt"), "1.0");
+        File.Copy(Path.Combine(root, "Telmebex Reborn.exe"), Path.Combine(backup, "Telmebex Reborn.exe"));
+        var hashes = new List<string>();
+        foreach (string file in new[] { "Telmebex Reborn.exe", "release-version.txt" }.Concat(files))
+            hashes.Add("\"" + file + "\": \"" + Hash(Path.Combine(root, file)) + "\"");
+        sandbox.Write(Path.Combine(root, "managed-files.json"), "{\"schema\": 1, \"version\": \"2.0\", \"files\": {" +
+            string.Join(", ", hashes) + "}, \"legacyFiles\": [" + legacyFiles + "]}");
+        return backup;
+    }
+
     [Fact]
     public void CleanupVerifiesTheManifestRetiresFilesAndClearsBackups()
     {
         using (var sandbox = new Sandbox())
         {
-            string root = sandbox.Install, backup = Path.Combine(root, "update-backups", "20250101-120000");
-            sandbox.Write(Path.Combine(root, "release-version.txt"), "2.0\n");
-            sandbox.Write(Path.Combine(root, "icons", "old.png"), "x");
+            string root = sandbox.Install;
             sandbox.Write(Path.Combine(root, "icons", "kept.png"), "x");
             sandbox.Write(Path.Combine(root, "third-party", "old", "a.dll"), "x");
-            sandbox.Write(Path.Combine(backup, "release-version.txt"), "1.0");
-            File.Copy(Path.Combine(root, "Telmebex Reborn.exe"), Path.Combine(backup, "Telmebex Reborn.exe"));
-            sandbox.Write(Path.Combine(root, "managed-files.json"), "{\"schema\": 1, \"version\": \"2.0\", \"files\": {" +
-                "\"Telmebex Reborn.exe\": \"" + Hash(Path.Combine(root, "Telmebex Reborn.exe")) + "\", " +
-                "\"release-version.txt\": \"" + Hash(Path.Combine(root, "release-version.txt")) + "\", " +
-                "\"icons/kept.png\": \"" + Hash(Path.Combine(root, "icons", "kept.png")) + "\"}, " +
-                "\"legacyFiles\": [\"icons/old.png\", \"icons/kept.png\", \"third-party/old/a.dll\"]}");
+            Updated(sandbox, "\"icons/old.png\", \"icons/kept.png\", \"third-party/old/a.dll\"", "icons/kept.png");
             string complete = Path.Combine(root, "update-cleanup-complete.json");
             RunLauncher(sandbox, () => File.Exists(complete));
             Assert.Equal(Hash(Path.Combine(root, "managed-files.json")), File.ReadAllText(complete));
@@ -131,15 +144,8 @@ public class LauncherTests
     {
         using (var sandbox = new Sandbox())
         {
-            string root = sandbox.Install, backup = Path.Combine(root, "update-backups", "20250101-120000");
-            sandbox.Write(Path.Combine(root, "release-version.txt"), "2.0");
-            sandbox.Write(Path.Combine(root, "icons", "old.png"), "x");
-            sandbox.Write(Path.Combine(backup, "release-version.txt"), "1.0");
-            File.Copy(Path.Combine(root, "Telmebex Reborn.exe"), Path.Combine(backup, "Telmebex Reborn.exe"));
-            sandbox.Write(Path.Combine(root, "managed-files.json"), "{\"schema\": 1, \"version\": \"2.0\", \"files\": {" +
-                "\"Telmebex Reborn.exe\": \"" + Hash(Path.Combine(root, "Telmebex Reborn.exe")).ToUpperInvariant() + "\", " +
-                "\"release-version.txt\": \"" + Hash(Path.Combine(root, "release-version.txt")) + "\"}, " +
-                "\"legacyFiles\": [\"icons/old.png\"]}");
+            string root = sandbox.Install, backup = Updated(sandbox, "\"icons/old.png\"");
+            File.AppendAllText(Path.Combine(root, "release-version.txt"), " ");
             string log = Path.Combine(root, "update-cleanup.log");
             RunLauncher(sandbox, () => File.Exists(log));
             Assert.Contains("cleanup deferred", File.ReadAllText(log));

@@ -14,6 +14,13 @@ using Xunit;
 
 public class UpdaterTests
 {
+    // The updater's methods that run in this process read the server's address once: a loopback
+    // port where nothing listens, whatever the test run's environment says.
+    static UpdaterTests()
+    {
+        Environment.SetEnvironmentVariable("TELMEBEX_UPDATE_ORIGIN", "http://127.0.0.1:" + Sandbox.FreePort());
+    }
+
     /// <summary>The stand-in update server, stubs/update-server served on a free loopback port.</summary>
     sealed class UpdateServer : IDisposable
     {
