@@ -9,8 +9,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// A temporary folder for one test: a home, configuration and temp folder of its own, and on
-/// a copy of build/ as an installation. Disposing it ends the processes it started and removes
+/// A temporary folder for one test: a home, configuration and temp folder of its own, and a
+/// copy of build/ as an installation. Disposing it ends the processes it started and removes
 /// everything.
 /// </summary>
 sealed class Sandbox : IDisposable
@@ -32,7 +32,6 @@ sealed class Sandbox : IDisposable
     {
         Directory.CreateDirectory(Home);
         Directory.CreateDirectory(Temp);
-        Directory.CreateDirectory(Legacy);
         CopyTree(Build, Install);
         // In-process code reads ApplicationData from here (Mono takes it from XDG_CONFIG_HOME).
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
@@ -54,7 +53,7 @@ sealed class Sandbox : IDisposable
         return Path.Combine(folder, "build");
     }
 
-    internal static void CopyTree(string source, string target)
+    static void CopyTree(string source, string target)
     {
         Directory.CreateDirectory(target);
         foreach (string file in Directory.GetFiles(source)) File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
