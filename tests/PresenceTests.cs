@@ -67,6 +67,9 @@ public class PresenceTests
             // A JSON line gives both texts, each cut at 128 characters.
             Send(helper, "{\"details\": \"Ranked\", \"state\": \"" + new string('r', 200) + "\"}");
             Assert.True(server.Saw(1, "\"details\":\"Ranked\",\"state\":\"" + new string('r', 128) + "\""));
+            // A JSON line without a state key gives the game's name, not the line itself.
+            Send(helper, "{\"details\": \"Lobby\"}");
+            Assert.True(server.Saw(1, "\"details\":\"Lobby\",\"state\":\"Telmebex Reborn\""));
             Send(helper, "__QUIT__");
             Assert.True(server.Saw(1, "\"activity\":null"));
             Assert.True(helper.WaitForExit(10000));

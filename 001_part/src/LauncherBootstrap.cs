@@ -367,7 +367,7 @@ internal static class ClientMaintenance
         {
             string[] saved = serializer.Deserialize<string[]>(File.ReadAllText(journal));
             for (int i = 0; i < saved.Length; i++)
-                if (Regex.IsMatch(saved[i], @"^\d{8}-\d{6}$"))
+                if (Regex.IsMatch(saved[i], @"^\d{8}-\d{6}$") && Directory.Exists(Path.Combine(backups, saved[i])))
                     persisted.Add(saved[i]);
         }
         string[] directories = Directory.GetDirectories(backups);

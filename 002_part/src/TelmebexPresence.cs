@@ -87,11 +87,12 @@ class TelmebexPresence
     }
     /// <summary>
     /// A line that does not start with "{" becomes the state text, and details reverts to "Telmebex
-    /// Reborn". Bad JSON leaves the shown presence as it was. version only moves on a real change,
-    /// so a repeated line triggers no extra send.
+    /// Reborn"; a JSON line sets both from its keys, and a missing key gives "Telmebex Reborn". Bad
+    /// JSON leaves the shown presence as it was. version only moves on a real change, so a repeated
+    /// line triggers no extra send.
     /// </summary>
     static void Update(string line)
-    { if (line == "__QUIT__") { running = false; return; } string nextDetails = "Telmebex Reborn", nextState = Clean(line, 128); if (line.StartsWith("{")) try { var value = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(line); object item; if (value.TryGetValue("details", out item)) nextDetails = Clean(item, 128); if (value.TryGetValue("state", out item)) nextState = Clean(item, 128); } catch (ArgumentException) { return; } catch (InvalidOperationException) { return; } bool lockTaken = false; try { Monitor.Enter(stateLock, ref lockTaken); if (details != nextDetails || state != nextState) { details = nextDetails; state = nextState; version++; } } finally { if (lockTaken) Monitor.Exit(stateLock); } }
+    { if (line == "__QUIT__") { running = false; return; } string nextDetails = "Telmebex Reborn", nextState = line.StartsWith("{") ? "Telmebex Reborn" : Clean(line, 128); if (line.StartsWith("{")) try { var value = json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(line); object item; if (value.TryGetValue("details", out item)) nextDetails = Clean(item, 128); if (value.TryGetValue("state", out item)) nextState = Clean(item, 128); } catch (ArgumentException) { return; } catch (InvalidOperationException) { return; } bool lockTaken = false; try { Monitor.Enter(stateLock, ref lockTaken); if (details != nextDetails || state != nextState) { details = nextDetails; state = nextState; version++; } } finally { if (lockTaken) Monitor.Exit(stateLock); } }
     static void Main(string[] args)
     {
         try

@@ -702,7 +702,7 @@ internal class GalnoTia : Form
             Report("Closing the game and backing up your client files...");
             await Task.Run(() => CloseClient());
             // Set after the game is closed and before any file is touched, so the rollback below
-            // runs only once files may have changed.
+            // runs only once files may have changed; cleared once the install is complete.
             mayHaveInstalled = true;
             // Written before the first copy; a crash mid-install leaves this marker, which keeps
             // IsCurrent false on the next run.
@@ -714,6 +714,7 @@ internal class GalnoTia : Form
             // The in-progress marker is removed only after every file copied; while it exists
             // IsCurrent reports false, so an interrupted install is downloaded again.
             File.Delete(Path.Combine(root, "update-in-progress"));
+            mayHaveInstalled = false;
             applying = false;
             Report("Update complete. Starting Telmebex Reborn...");
             ProcessStartInfo start = new ProcessStartInfo(Path.Combine(root, "Telmebex Reborn.exe"));
