@@ -101,7 +101,7 @@ internal class GalnoTia : Form
         catch { return "en"; }
     }
 
-    private static string L(string value)
+    private static string Translate(string value)
     {
         string lang = Language();
         if (lang == "en" || value == null)
@@ -120,7 +120,7 @@ internal class GalnoTia : Form
             // translated rest, e.g. "Update failed: " plus a translated error message.
             if (pair.Key.EndsWith(" ") && value.StartsWith(pair.Key, StringComparison.Ordinal))
             {
-                return pair.Value[index] + L(value.Substring(pair.Key.Length));
+                return pair.Value[index] + Translate(value.Substring(pair.Key.Length));
             }
         }
         return value;
@@ -326,7 +326,7 @@ internal class GalnoTia : Form
         try
         {
             string json = new JavaScriptSerializer().Serialize(new
-            { phase = phase, message = L(message), percent = percent });
+            { phase = phase, message = Translate(message), percent = percent });
             for (int attempt = 0; attempt < attempts; attempt++)
             {
                 try
@@ -471,12 +471,12 @@ internal class GalnoTia : Form
         statusFile = progressFile;
         if (statusFile != null) { Opacity = 0; ShowInTaskbar = false; }
         root = InstallationRoot(folder);
-        Text = L("Telmebex Reborn Update");
+        Text = Translate("Telmebex Reborn Update");
         Width = 540; Height = 185; StartPosition = FormStartPosition.CenterScreen;
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false;
         status = new Label { Dock = DockStyle.Top, Height = 65, Text = "Preparing update...", Padding = new Padding(15) };
         progress = new ProgressBar { Dock = DockStyle.Top, Height = 24 };
-        retry = new Button { Dock = DockStyle.Bottom, Height = 40, Text = L("Retry"), Visible = false };
+        retry = new Button { Dock = DockStyle.Bottom, Height = 40, Text = Translate("Retry"), Visible = false };
         Controls.Add(progress); Controls.Add(status); Controls.Add(retry);
         retry.Click += async (s, e) => await RunUpdate();
         Shown += async (s, e) => await RunUpdate();
@@ -485,7 +485,7 @@ internal class GalnoTia : Form
 
     private void Report(string text)
     {
-        status.Text = L(text);
+        status.Text = Translate(text);
         WriteStatus(statusFile, "updating", text, progress.Value);
     }
 
@@ -513,8 +513,7 @@ internal class GalnoTia : Form
             {
                 using (UpdateWebClient client = new UpdateWebClient(systemProxy))
                 {
-                    DateTime initialProgress = DateTime.UtcNow;
-                    long lastProgress = initialProgress.Ticks;
+                    long lastProgress = DateTime.UtcNow.Ticks;
                     int publishedPercent = -1;
                     client.DownloadProgressChanged += (s, e) =>
                     {
@@ -531,7 +530,7 @@ internal class GalnoTia : Form
                     };
                     ConnectionLog("download attempt=" + (attempt + 1) + " HTTPS " +
                         (systemProxy ? "system-proxy" : "direct"));
-                    Task request = client.DownloadFileTaskAsync(new Uri(Origin + (string)release["path"]), partial);
+                    Task request = client.DownloadFileTaskAsync(new Uri(Origin + release["path"]), partial);
                     while (!request.IsCompleted)
                     {
                         // Gives up when the whole download passes 10 minutes or no progress event
@@ -882,14 +881,12 @@ internal class GalnoTia : Form
             {
                 return;
             }
+            folder = Path.GetFullPath(args[1]);
+            if (!File.Exists(Path.Combine(folder, "Telmebex Reborn.exe")))
             {
-                folder = Path.GetFullPath(args[1]);
-                if (!File.Exists(Path.Combine(folder, "Telmebex Reborn.exe")))
-                {
-                    throw new Exception("Game client folder not found.");
-                }
-                RunForm(folder, null);
+                throw new Exception("Game client folder not found.");
             }
+            RunForm(folder, null);
         }
         catch (Exception error)
         {
