@@ -381,10 +381,10 @@ internal static class ClientMaintenance
             string name = Path.GetFileName(folder);
             // A folder is removed only if the journal already lists it or it holds both the client
             // executable and release-version.txt. A partly written backup with neither is skipped.
-            bool resumingSuspectedDeath =
+            bool removable =
                 persisted.Contains(name) ||
                 (File.Exists(Path.Combine(folder, "Telmebex Reborn.exe")) && File.Exists(Path.Combine(folder, "release-version.txt")));
-            if (!resumingSuspectedDeath) continue;
+            if (!removable) continue;
             try
             {
                 long size = 0L;
